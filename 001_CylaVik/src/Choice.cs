@@ -1,7 +1,18 @@
 /*
- * One entry of an options list: the name shown, and the value it stands for. Two entries with the
- * same name and value are equal, so a list built again still finds the selected one.
+ * One entry of an options list: the value it stands for, and the name shown for it, which follows
+ * the language the player picks.
  */
 namespace CylaVik;
 
-public sealed record Choice(string Name, object Value);
+public sealed class Choice(object value) : Model
+{
+    private string _name = "";
+
+    public string Name
+    {
+        get => _name;
+        set => Set(ref _name, value);
+    }
+
+    public object Value { get; } = value;
+}

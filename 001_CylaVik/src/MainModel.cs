@@ -284,8 +284,9 @@ public sealed class MainModel : Model
             Enter(Stage.Ready);
             _ = Check();
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            ErrorLog.Write(e);
             _ = ContinueOffline();
         }
     }

@@ -16,24 +16,23 @@ public sealed class OptionsModel : Model
     {
         _file = file;
         _options = GameOptions.Read(file);
+        Translate();
     }
 
     /// <summary>Every text of the window has to be read again.</summary>
     public event Action? LanguageChanged;
 
-    public Texts Texts => new(_options.Language);
+    public Texts Texts { get; private set; } = null!;
 
-    public IReadOnlyList<Choice> Languages =>
-        [.. Texts.Table.Languages.Select(language => new Choice(Texts[language], language))];
+    // The lists stay the same for good, and only their names change with the language: a combo
+    // box whose list is replaced picks its old selection again.
+    public IReadOnlyList<Choice> Languages { get; } = [.. Texts.Table.Languages.Select(language => new Choice(language))];
 
-    public IReadOnlyList<Choice> Qualities =>
-        [.. Enum.GetValues<GraphicsQuality>().Select(quality => new Choice(Texts[quality.ToString().ToUpperInvariant()], quality))];
+    public IReadOnlyList<Choice> Qualities { get; } = [.. Enum.GetValues<GraphicsQuality>().Select(quality => new Choice(quality))];
 
-    /// <summary>0 is no limit at all.</summary>
-    public IReadOnlyList<Choice> FrameLimits =>
-        [.. GameOptions.FrameLimits.Select(limit => new Choice(limit == 0 ? Texts["UNLIMITED"] : limit.ToString(), limit))];
+    public IReadOnlyList<Choice> FrameLimits { get; } = [.. GameOptions.FrameLimits.Select(limit => new Choice(limit))];
 
-    // A list that is replaced may hand back no selection for a moment; that is no choice of the
+    // A combo box hands back no selection while it has no list yet; that is no choice of the
     // player's, so null changes nothing.
     public Choice? Language
     {
@@ -88,10 +87,27 @@ public sealed class OptionsModel : Model
     {
         var language = _options.Language;
         _options = options;
-        Notify();
         if (options.Language != language)
         {
+            Translate();
             LanguageChanged?.Invoke();
+        }
+
+        Notify();
+    }
+
+    private void Translate()
+    {
+        Texts = new(_options.Language);
+        foreach (var choice in Languages.Concat(Qualities).Concat(FrameLimits))
+        {
+            choice.Name = choice.Value switch
+            {
+                // 0 is no limit at all.
+                0 => Texts["UNLIMITED"],
+                int limit => limit.ToString(),
+                var value => Texts[value.ToString()!.ToUpperInvariant()]
+            };
         }
     }
 }
