@@ -73,7 +73,10 @@ public sealed class InstallerTests
         var model = stand.Launcher();
         await model.Start();
         model.Act.Execute(null);
-        await Stand.Until(() => model.Action == model.Texts["CANCEL"]);
+        // The first file is staged when its download stalls.
+        await Stand.Until(() => Directory.Exists(Path.Combine(stand.Root, "downloads"))
+            && Directory.GetFiles(Path.Combine(stand.Root, "downloads")).Length > 0);
+        Assert.Equal(model.Texts["CANCEL"], model.Action);
 
         model.Act.Execute(null);
         await Stand.Until(() => model.Action == model.Texts["INSTALL"]);
