@@ -17,7 +17,8 @@ internal static class Settings
     public static readonly Uri Site = Address("CYLAVIK_SITE", "https://dalrinor.example/");
 
     public static readonly string Folder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CylaVik");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+        "CylaVik");
 
     /// <summary>The name the mirror publishes this system's build under, such as linux-x64.</summary>
     public static readonly string Platform =

@@ -47,9 +47,16 @@ else if (args is ["serve", var served, var site, .. var port])
         var response = context.Response;
         if (file is not null && file.StartsWith(Path.GetFullPath(root!)) && File.Exists(file))
         {
-            var bytes = await File.ReadAllBytesAsync(file);
-            response.ContentLength64 = bytes.Length;
-            await response.OutputStream.WriteAsync(bytes);
+            await using var content = File.OpenRead(file);
+            response.ContentLength64 = content.Length;
+            try
+            {
+                await content.CopyToAsync(response.OutputStream);
+            }
+            catch (HttpListenerException)
+            {
+                // The launcher hung up, as a cancelled download does.
+            }
         }
         else
         {
