@@ -269,9 +269,9 @@ public sealed class MainModel : Model
     }
 
     /// <summary>
-    /// Cancellation means the update was stopped, so the stage goes to Ready and a fresh check
-    /// settles the real state; any other failure falls back to the copy on disk. Neither follow-up
-    /// is awaited.
+    /// Cancellation means the update was stopped, so the stage goes back to Checking and a fresh
+    /// check settles the real state, unless Stop cancelled for good at exit; any other failure
+    /// falls back to the copy on disk. Neither follow-up is awaited.
     /// </summary>
     private async Task Guard(Func<Task> work)
     {
@@ -281,8 +281,12 @@ public sealed class MainModel : Model
         }
         catch (OperationCanceledException)
         {
-            Enter(Stage.Ready);
-            _ = Check();
+            Enter(Stage.Checking);
+            // Continue replaces the cancelled source; Stop at exit leaves it cancelled.
+            if (!_work.IsCancellationRequested)
+            {
+                _ = Check();
+            }
         }
         catch (Exception e)
         {

@@ -81,6 +81,14 @@ public sealed class InstallerTests
         model.Act.Execute(null);
         await Stand.Until(() => model.Action == model.Texts["INSTALL"]);
         Assert.False(File.Exists(Path.Combine(stand.Root, "release.json")));
+
+        // Stop at exit cancels for good: no check starts again after it.
+        model.Act.Execute(null);
+        var notices = 0;
+        model.PropertyChanged += (_, _) => notices++;
+        model.Stop();
+        await Task.Delay(500);
+        Assert.InRange(notices, 0, 2);
     }
 
     [AvaloniaFact]

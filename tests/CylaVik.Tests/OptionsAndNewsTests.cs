@@ -84,6 +84,7 @@ public sealed class OptionsAndNewsTests
         var table = new Translations("key,pt_BR,en\r\nHI,\"olá, \"\"você\"\"\",hi\r\n");
         Assert.Equal("olá, \"você\"", table.Translate("HI", "fr"));
         Assert.Equal("hi", table.Translate("HI", "en"));
+        Assert.Equal("bye", new Translations("key,en\r\n\r\nHI,hi\r\n\r\nBYE,bye\r\n").Translate("BYE", "en"));
         Assert.DoesNotContain(Texts.Table.Keys, key => Texts.Table.Translate(key, "en").Length == 0);
     }
 

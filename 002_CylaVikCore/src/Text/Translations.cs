@@ -14,7 +14,7 @@ public sealed class Translations
     {
         // Blank lines are dropped and a trailing carriage return is cut, so Windows line endings
         // split alike; a repeated key makes ToDictionary throw.
-        var rows = table.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => Split(line.TrimEnd('\r'))).ToArray();
+        var rows = table.Split('\n').Select(line => line.TrimEnd('\r')).Where(line => line.Length > 0).Select(Split).ToArray();
         _languages = rows[0][1..];
         _rows = rows[1..].ToDictionary(row => row[0], row => row[1..]);
     }
