@@ -6,7 +6,6 @@
  */
 namespace CylaVik.Core.Releases;
 
-// The front's copy lives by content.
 public sealed class ReleaseServer(HttpClient http)
 {
 	const int MaxReleaseBytes = 16 * 1024 * 1024;
